@@ -60,16 +60,16 @@ static int compressfile(void)
 static int uncompressfile(void)
 {
 	char buffer[65536];
-	int n, error;
+	int n, error, magic;
 	long size;
 	FILE *in = fopen(input, "rb"), *out;
 	gzFile gz;
 	if (!in)
 		return 7;
 	size = filesize(in);
-	n = fgetc(in) == 0x1f && fgetc(in) == 0x8b;
+	magic = fgetc(in) == 0x1f && fgetc(in) == 0x8b;
 	fclose(in);
-	if (!n)
+	if (!magic)
 		return 9;
 	if (!(out = fopen(output, "wb")))
 		return 11;

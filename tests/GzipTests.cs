@@ -60,6 +60,7 @@ namespace Tests
 		public void CompressThenUncompressGivesTheInputBack()
 		{
 			byte[] data = Noise(3000000);
+			// A third of zeros, so that deflate does more than store.
 			Array.Clear(data, 0, 1000000);
 			string input = Input("in", data), packed = Path.Combine(dir, "in.gz"), back = Path.Combine(dir, "back");
 			Assert.Equal(0, gzip.Compress(input, packed, 9));
