@@ -205,12 +205,12 @@ namespace GzipClass
 				return 3 ;
 			}
 			// setfim(0) is called before every start, in both Compress and Uncompress.
-			returnvalue = setfim(0);
+			setfim(0);
 			// The file paths go into the 300-capacity buffers that are passed to the native
 			// command.
 			sb0.Append(Inputfile);
 			sb1.Append(OutPutFile);
-			returnvalue = CallWindowProcStringBuilder(dllfunction, "netcompress", sb0, sb1, sb2);
+			CallWindowProcStringBuilder(dllfunction, "netcompress", sb0, sb1, sb2);
 			if (progresso != null) progresso(0);
 			// Completion is found only by polling, so the finish callback is raised later from
 			// TimerTick and not from this method.
@@ -235,10 +235,10 @@ namespace GzipClass
 				if (funcaointerna != null) funcaointerna(13, "Already running , cancel the execution or wait");
 				return 2 ;
 			}
-			returnvalue = setfim(0);
+			setfim(0);
 			sb0.Append(Inputfile);
 			sb1.Append(OutPutFile);
-			returnvalue = CallWindowProcStringBuilder(dllfunction, "netuncompress", sb0, sb1, sb2);
+			CallWindowProcStringBuilder(dllfunction, "netuncompress", sb0, sb1, sb2);
 			if (progresso != null) progresso(0);
 			timer.Enabled = true;
 			return 0 ;
@@ -250,31 +250,28 @@ namespace GzipClass
 		/// </summary>
 		public int pause()
 		{
-			int returnvalue;
 			StringBuilder sb0 = new StringBuilder(300);
 			StringBuilder sb1 = new StringBuilder(300);
 			StringBuilder sb2 = new StringBuilder(300);
-			returnvalue = CallWindowProcStringBuilder(dllfunction, "pause", sb0, sb1, sb2);
+			CallWindowProcStringBuilder(dllfunction, "pause", sb0, sb1, sb2);
 			return 0 ;
 		}
 
 		public int resume()
 		{
-			int returnvalue;
 			StringBuilder sb0 = new StringBuilder(300);
 			StringBuilder sb1 = new StringBuilder(300);
 			StringBuilder sb2 = new StringBuilder(300);
-			returnvalue = CallWindowProcStringBuilder(dllfunction, "resume", sb0, sb1, sb2);
+			CallWindowProcStringBuilder(dllfunction, "resume", sb0, sb1, sb2);
 			return 0 ;
 		}
 
 		public int cancel()
 		{
-			int returnvalue;
 			StringBuilder sb0 = new StringBuilder(300);
 			StringBuilder sb1 = new StringBuilder(300);
 			StringBuilder sb2 = new StringBuilder(300);
-			returnvalue = CallWindowProcStringBuilder(dllfunction, "cancel", sb0, sb1, sb2);
+			CallWindowProcStringBuilder(dllfunction, "cancel", sb0, sb1, sb2);
 			return 0 ;
 		}
 
